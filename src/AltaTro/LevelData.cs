@@ -1,0 +1,42 @@
+using Autodesk.Revit.DB;
+using System.Text.RegularExpressions;
+using TorbeLor.Core;
+
+namespace AltaTro
+{
+    public class LevelData : NotifierBase
+    {
+        public string Name { get; }
+        public double Elevation { get; }
+        internal ElementId Id;
+
+        double grossPlannedArea = 0;
+        double netPlannedArea = 0;
+        public double Bruttoareal { get => grossPlannedArea; set => SetNotify(ref grossPlannedArea, value); }
+        public double Bruksareal { get => netPlannedArea; set => SetNotify(ref netPlannedArea, value); }
+
+        string etajseNum = "";
+        public string EtajseNum
+        {
+            get => etajseNum;
+            set
+            {
+                SetNotify(ref etajseNum, value);
+                // Raised manually, because IsEtajseNumBad is derived from EtajseNum and has no
+                // setter of its own.
+                NotifyPropertyChanged("IsEtajseNumBad");
+            }
+        }
+        /// <summary>
+        /// The pattern is not anchored, so any string containing a match, such as "XH01Y", counts
+        /// as valid.
+        /// </summary>
+        public bool IsEtajseNumBad => !Regex.IsMatch(etajseNum, @"(H|K|L|U)\d{2}"); // H,K,L,U followed by two digits
+
+        public LevelData(string name, double pe)
+        {
+            Name = name;
+            Elevation = pe;
+        }
+    }
+}
