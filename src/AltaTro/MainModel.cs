@@ -867,7 +867,7 @@ namespace AltaTro
 			if(curveLoops.Count > 1)
 			{
 				//Need to check if any of the groupings share adjacent verts. if they do then things break.
-				loopsArePinched = Combinations(loopGrps, 2).Any(c => c[0].Intersect(c[1]).Any());
+				loopsArePinched = loopGrps.Combinations(2).Any(c => c[0].Intersect(c[1]).Any());
 			}
 
 			return curveLoops;

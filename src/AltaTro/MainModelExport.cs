@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,9 +33,9 @@ namespace AltaTro
             var parts = (projectInfo.get_Parameter(ParameterLookup.SiteLandTitleNumber.Id)?.AsString() ?? "").Split('-', '/');
             if (parts.Length == 5)
             {
-                // Part1 is stored as text and Parts 2 to 5 as numbers; a part that does not parse
-                // is set to null.
-                if (int.TryParse(parts[0], out int res0)) vm.Matrikkelnummer.Part1 = res0.ToString();
+                // Part1 is stored as text, keeping its leading zero, and Parts 2 to 5 as numbers; a
+                // part that does not parse is set to null.
+                if (int.TryParse(parts[0], out int res0)) vm.Matrikkelnummer.Part1 = parts[0];
                 else vm.Matrikkelnummer.Part1 = null;
                 if (int.TryParse(parts[1], out int res1)) vm.Matrikkelnummer.Part2 = res1;
                 else vm.Matrikkelnummer.Part2 = null;
@@ -114,6 +115,54 @@ namespace AltaTro
         }
 
         /// <summary>
+        /// Writes the edited values back where Populate read them and exports the document to
+        /// IFC as ExportPath, with the Caltetra property sets.
+        /// </summary>
+        internal void Export(ExportWinVM vm)
+        {
+            var options = new IFCExportOptions();
+            string settings = string.IsNullOrWhiteSpace(vm.SettingsPath) ? AdditonalData.DefaultExportSettings : File.ReadAllText(vm.SettingsPath);
+            foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, object>>(settings))
+            {
+                options.AddOption(kv.Key, kv.Value?.ToString());
+            }
+            string mappingPath = Path.Combine(Path.GetTempPath(), "Caltetra_IFC_Mapping.txt");
+            File.WriteAllText(mappingPath, AdditonalData.IFC_Mapping);
+            options.AddOption("ExportUserDefinedPsets", "true");
+            options.AddOption("ExportUserDefinedPsetsFileName", mappingPath);
+
+            string exportDir = Path.GetDirectoryName(vm.ExportPath);
+            string exportName = Path.GetFileNameWithoutExtension(vm.ExportPath);
+            using (var t = new Transaction(Doc, "Caltetra: export"))
+            {
+                t.Start();
+                CheckSharedParameters(Doc, ParameterLookup.NK_OccupancyType, ParameterLookup.SiteLandTitleNumber, ParameterLookup.NK_BuildingID,
+                    ParameterLookup.NK_QtoBuildingHeight, ParameterLookup.NK_GrossPlannedArea, ParameterLookup.NK_NetPlannedArea, ParameterLookup.IfcLongName);
+
+                ProjectInfo projectInfo = Doc.ProjectInformation;
+                projectInfo.get_Parameter(ParameterLookup.NK_OccupancyType.Id)?.Set(vm.Bygningstype);
+                projectInfo.get_Parameter(ParameterLookup.SiteLandTitleNumber.Id)?.Set(vm.Matrikkelnummer.Combined);
+                projectInfo.get_Parameter(BuiltInParameter.PROJECT_ADDRESS).Set(vm.Postadresse.Combined);
+                projectInfo.get_Parameter(ParameterLookup.NK_BuildingID.Id)?.Set(vm.Bygningsnummer);
+                projectInfo.get_Parameter(ParameterLookup.NK_QtoBuildingHeight.Id)?.Set(CompUnits.ConvertToInternalFromMeters(vm.Monehoyde));
+                projectInfo.get_Parameter(ParameterLookup.NK_GrossPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(vm.BebygdAreal));
+
+                foreach (var l in vm.Levels)
+                {
+                    var lvl = Doc.GetElement(l.Id);
+                    lvl.get_Parameter(ParameterLookup.NK_GrossPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(l.Bruttoareal));
+                    lvl.get_Parameter(ParameterLookup.NK_NetPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(l.Bruksareal));
+                    lvl.get_Parameter(ParameterLookup.IfcLongName.Id)?.Set(l.EtajseNum);
+                }
+
+                Doc.Export(exportDir, $"{exportName}_temp", options);
+                t.Commit();
+            }
+
+            FixQuantities(exportDir, exportName);
+        }
+
+        /// <summary>
         /// Returns the central model name for local workshared files and an empty string on any
         /// failure or for unsaved documents.
         /// </summary>
@@ -181,7 +230,7 @@ namespace AltaTro
 
 
 
-        internal static void CheckSharedParameters(Document doc, ParameterData[] defsToCheck)
+        internal static void CheckSharedParameters(Document doc, params ParameterData[] defsToCheck)
         {
             var app = doc.Application;
 
