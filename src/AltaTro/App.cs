@@ -45,6 +45,7 @@ namespace AltaTro
             uiApp.Idling += UiApp_Idling;
             uiApp.ControlledApplication.DocumentClosed += ControlledApplication_DocumentClosed;
             PaintEE = new PaintEEHandler();
+            AddTask(CheckForUpdates);
             return Result.Succeeded;
         }
 
