@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
 
 	public enum CategoryType { Model, Annotation, Internal }
 
-	public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+	public class ElementId : IEquatable<ElementId>
 	{
 		public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
@@ -40,8 +40,6 @@ namespace Autodesk.Revit.DB
 		public bool Equals(ElementId other) => other is not null && other.Value == Value;
 		public override bool Equals(object obj) => Equals(obj as ElementId);
 		public override int GetHashCode() => Value.GetHashCode();
-		public int CompareTo(ElementId other) => Value.CompareTo(other.Value);
-		public override string ToString() => Value.ToString();
 		public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
 		public static bool operator !=(ElementId a, ElementId b) => !(a == b);
 	}
@@ -446,10 +444,9 @@ namespace Autodesk.Revit.DB
 
 		public Transaction(Document document, string name) { }
 
-		public TransactionStatus Status { get; private set; }
-		public TransactionStatus Start() => Status = TransactionStatus.Started;
-		public TransactionStatus Commit() => Status = TransactionStatus.Committed;
-		public TransactionStatus RollBack() => Status = TransactionStatus.RolledBack;
+		public TransactionStatus Start() => TransactionStatus.Started;
+		public TransactionStatus Commit() => TransactionStatus.Committed;
+		public TransactionStatus RollBack() => TransactionStatus.RolledBack;
 		public FailureHandlingOptions GetFailureHandlingOptions() => failureOptions;
 		public void SetFailureHandlingOptions(FailureHandlingOptions options) => failureOptions = options;
 		public void Dispose() { }

@@ -33,7 +33,6 @@ namespace Autodesk.Revit.DB
 		public static XYZ operator *(XYZ a, double d) => new XYZ(a.X * d, a.Y * d, a.Z * d);
 		public static XYZ operator *(double d, XYZ a) => a * d;
 		public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
-		public override string ToString() => $"({X}, {Y}, {Z})";
 	}
 
 	public class UV
@@ -161,7 +160,6 @@ namespace Autodesk.Revit.DB
 			coordinates = points.ToList();
 		}
 
-		public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
 		public IList<XYZ> GetCoordinates() => coordinates;
 	}
 
@@ -193,7 +191,6 @@ namespace Autodesk.Revit.DB
 		public XYZ Origin { get; }
 		public XYZ XVec { get; }
 		public XYZ YVec { get; }
-		public XYZ Normal => XVec.CrossProduct(YVec);
 
 		public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
 		{

@@ -68,8 +68,6 @@ namespace Autodesk.Revit.DB
 		public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * MetersPerInternal(unitTypeId);
 	}
 
-	public enum StorageType { None, Integer, Double, String, ElementId }
-
 	public class Parameter
 	{
 		private object value;
@@ -82,15 +80,6 @@ namespace Autodesk.Revit.DB
 		public Definition Definition { get; }
 		public bool HasValue => value != null;
 
-		public StorageType StorageType => value switch
-		{
-			int => StorageType.Integer,
-			double => StorageType.Double,
-			string => StorageType.String,
-			ElementId => StorageType.ElementId,
-			_ => StorageType.None,
-		};
-
 		public bool Set(string v) { value = v; return true; }
 		public bool Set(double v) { value = v; return true; }
 		public bool Set(int v) { value = v; return true; }
@@ -99,7 +88,6 @@ namespace Autodesk.Revit.DB
 		public string AsString() => value as string;
 		public double AsDouble() => value is double d ? d : 0;
 		public int AsInteger() => value is int i ? i : 0;
-		public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
 		public string AsValueString() => Convert.ToString(value, CultureInfo.InvariantCulture);
 	}
 
@@ -120,16 +108,12 @@ namespace Autodesk.Revit.DB
 
 	public class ExternalDefinition : Definition
 	{
-		private readonly ForgeTypeId dataType;
-
 		internal ExternalDefinition(ExternalDefinitionCreationOptions options) : base(options.Name)
 		{
 			GUID = options.GUID == Guid.Empty ? Guid.NewGuid() : options.GUID;
-			dataType = options.Type;
 		}
 
 		public Guid GUID { get; }
-		public ForgeTypeId GetDataType() => dataType;
 	}
 
 	public class ExternalDefinitionCreationOptions
@@ -148,8 +132,6 @@ namespace Autodesk.Revit.DB
 	public class Definitions
 	{
 		protected readonly List<Definition> List = new List<Definition>();
-
-		public Definition get_Item(string name) => List.FirstOrDefault(d => d.Name == name);
 	}
 
 	public class ExternalDefinitions : Definitions
@@ -257,7 +239,6 @@ namespace Autodesk.Revit.DB
 		}
 
 		public Guid GuidValue => definition.GUID;
-		public InternalDefinition GetDefinition() => new InternalDefinition(definition.Name);
 
 		public static SharedParameterElement Lookup(Document document, Guid guid)
 		{

@@ -31,7 +31,6 @@ namespace Autodesk.Revit.DB
 		private readonly Dictionary<PlanViewPlane, double> offsets = new Dictionary<PlanViewPlane, double>();
 
 		public void SetOffset(PlanViewPlane plane, double offset) => offsets[plane] = offset;
-		public double GetOffset(PlanViewPlane plane) => offsets.TryGetValue(plane, out var o) ? o : 0;
 	}
 
 	public class View : Element
@@ -69,9 +68,7 @@ namespace Autodesk.Revit.DB
 
 		private ViewPlan(Document doc) : base(doc, ViewType.FloorPlan) { }
 
-		public ElementId GenLevelId { get; private set; }
-
-		public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId) => new ViewPlan(document) { GenLevelId = levelId };
+		public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId) => new ViewPlan(document);
 		public PlanViewRange GetViewRange() => range;
 		public void SetViewRange(PlanViewRange newViewRange) => range = newViewRange;
 	}
