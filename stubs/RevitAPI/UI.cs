@@ -110,13 +110,11 @@ namespace Autodesk.Revit.UI
 			handler = h;
 		}
 
-		public bool IsPending => pending.Contains(this);
-
 		public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
 
 		public ExternalEventRequest Raise()
 		{
-			if (IsPending)
+			if (pending.Contains(this))
 				return ExternalEventRequest.Pending;
 			pending.Add(this);
 			return ExternalEventRequest.Accepted;
