@@ -96,9 +96,9 @@ namespace AltaTro
 
             // Building types
             GetBuildingData(vm.BygningstypeData);
-            // Selecting the first type through the setter overwrites Bygningstype with that
-            // entry's second field.
-            vm.SelectedBygData = vm.BygningstypeData.FirstOrDefault();
+            // Selects the stored type, or the first one when none matches; the setter writes the
+            // entry's second field back to Bygningstype.
+            vm.SelectedBygData = vm.BygningstypeData.FirstOrDefault(t => t.Item2 == vm.Bygningstype) ?? vm.BygningstypeData.FirstOrDefault();
         }
 
         private void GetBuildingData(List<Tuple<string, string>> data)

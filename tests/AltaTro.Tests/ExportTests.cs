@@ -55,10 +55,15 @@ namespace AltaTro.Tests
             Assert.False(vm.ExportCommand.CanExecute(null));
             vm.Postadresse.Part1 = "Storgata";
 
+            vm.SelectedBygData = vm.BygningstypeData.Last();
             vm.Monehoyde = 12.5;
             vm.Bygningsnummer = "B2";
             level.Bruksareal = 80;
             vm.Model.Export(vm);
+
+            var again = new ExportWinVM(new ExportWinModel(doc));
+            Assert.Equal(vm.BygningstypeData.Last(), again.SelectedBygData);
+            Assert.Equal("311", again.Bygningstype);
 
             var info = doc.ProjectInformation;
             Assert.Equal("B2", info.get_Parameter(ParameterLookup.NK_BuildingID.Id).AsString());
