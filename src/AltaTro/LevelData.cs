@@ -28,10 +28,9 @@ namespace AltaTro
             }
         }
         /// <summary>
-        /// The pattern is not anchored, so any string containing a match, such as "XH01Y", counts
-        /// as valid.
+        /// The pattern is anchored, so the whole code must match; "XH01Y" is bad.
         /// </summary>
-        public bool IsEtajseNumBad => !Regex.IsMatch(etajseNum, @"(H|K|L|U)\d{2}"); // H,K,L,U followed by two digits
+        public bool IsEtajseNumBad => !Regex.IsMatch(etajseNum, @"^(H|K|L|U)\d{2}$"); // H,K,L,U followed by two digits
 
         public LevelData(string name, double pe)
         {

@@ -198,13 +198,12 @@ namespace AltaTro
 			{
 				if (line.StartsWith("Globalt nullpunkt nord"))
 				{
-					// Only the leading digits and minus signs are matched here, so any decimal
-					// part of the global origin is dropped. Lat and lon below also accept '.'.
-					double.TryParse(Regex.Match(line, @"[-\d]+").Value,NumberStyles.Any, CultureInfo.InvariantCulture, out northing);
+					// Digits, minus signs and the decimal point are matched, as for lat and lon below.
+					double.TryParse(Regex.Match(line, @"[-\d.]+").Value,NumberStyles.Any, CultureInfo.InvariantCulture, out northing);
 				}
 				else if (line.StartsWith("Globalt nullpunkt øst"))
 				{
-					double.TryParse(Regex.Match(line, @"[-\d]+").Value, NumberStyles.Any, CultureInfo.InvariantCulture, out easting);
+					double.TryParse(Regex.Match(line, @"[-\d.]+").Value, NumberStyles.Any, CultureInfo.InvariantCulture, out easting);
 				}
 
 				if (line.StartsWith("Global lat"))
@@ -2098,6 +2097,11 @@ namespace AltaTro
 			var strucType = StructuralType.NonStructural;
 			var level = GetBaseLevel();
 			var wst = GetFamily(Doc, "Nk_PropertyLine");
+			if (wst == null)
+			{
+				//Same as the coordinates family: the import stands without the property lines
+				return;
+			}
 			var ws = Doc.GetElement(wst.GetFamilySymbolIds().First()) as FamilySymbol;
 
 			//Plug in property lines with their respective type and heights

@@ -51,9 +51,8 @@ namespace AltaTro
             // Based on the format: "Street 8A" so any parts must be separated with spaces
             // Also a space between the street and the number
             var s = projectInfo.get_Parameter(BuiltInParameter.PROJECT_ADDRESS).AsString();
-            // At least three words are required, so "Street 8A" with two words ends up whole in
-            // Part1.
-            if (s.Split(' ').Length >= 3)
+            // At least two words are required; a single word ends up whole in Part1.
+            if (s.Split(' ').Length >= 2)
             {
                 int idx = s.LastIndexOf(' ');
                 vm.Postadresse.Part1 = s.Substring(0, idx);
@@ -238,40 +237,48 @@ namespace AltaTro
             var temp = app.SharedParametersFilename;
             var tPath = System.IO.Path.GetTempFileName();
             app.SharedParametersFilename = tPath;
-            DefinitionFile myDefFile = app.OpenSharedParameterFile();
-            // make group
-            var myExtDefs = myDefFile.Groups.Create("Caltetra").Definitions as ExternalDefinitions;
-
-            var bm = doc.ParameterBindings;
-            foreach (var pd in defsToCheck)
+            DefinitionFile myDefFile = null;
+            try
             {
-                // Only parameters not yet in the document get created and bound, so running this
-                // again adds no duplicates.
-                if (SharedParameterElement.Lookup(doc, pd.Id) == null)
+                myDefFile = app.OpenSharedParameterFile();
+                // make group
+                var myExtDefs = myDefFile.Groups.Create("Caltetra").Definitions as ExternalDefinitions;
+
+                var bm = doc.ParameterBindings;
+                foreach (var pd in defsToCheck)
                 {
-                    ExternalDefinition myDef = myExtDefs.Create(CompUnits.GetExtDef(pd.Id, pd.Name, pd.Type)) as ExternalDefinition;
-                    var cs = new CategorySet();
-
-                    // Make category set
-                    foreach (var cat in pd.Categories)
+                    // Only parameters not yet in the document get created and bound, so running this
+                    // again adds no duplicates.
+                    if (SharedParameterElement.Lookup(doc, pd.Id) == null)
                     {
-                        // An INVALID category, left when no category named Floors or Walls is
-                        // found, reaches GetCategory here.
-                        cs.Insert(Category.GetCategory(doc, cat));
+                        ExternalDefinition myDef = myExtDefs.Create(CompUnits.GetExtDef(pd.Id, pd.Name, pd.Type)) as ExternalDefinition;
+                        var cs = new CategorySet();
+
+                        // Make category set
+                        foreach (var cat in pd.Categories)
+                        {
+                            // An INVALID category, left when the document has no Floors or Walls
+                            // category, reaches GetCategory here.
+                            cs.Insert(Category.GetCategory(doc, cat));
+                        }
+                        // Make instance binding
+                        var iB = new InstanceBinding(cs);
+
+                        var groupId = GroupTypeId.Ifc;
+
+                        // add to project doc bind map
+                        bm.Insert(myDef, iB, groupId);
                     }
-                    // Make instance binding
-                    var iB = new InstanceBinding(cs);
-
-                    var groupId = GroupTypeId.Ifc;
-
-                    // add to project doc bind map
-                    bm.Insert(myDef, iB, groupId);
                 }
             }
-            // Restores the user's shared parameter file path; an exception above would skip this
-            // step.
-            myDefFile.Dispose();
-            app.SharedParametersFilename = temp;
+            finally
+            {
+                // Restores the user's shared parameter file path and removes the temp file, also
+                // after an exception above.
+                myDefFile?.Dispose();
+                app.SharedParametersFilename = temp;
+                File.Delete(tPath);
+            }
         }
     }
 

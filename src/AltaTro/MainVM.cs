@@ -87,10 +87,10 @@ namespace AltaTro
                 bool allUnchecked = true;
                 foreach (var subtask in Tasks)
                 {
-                    // A null (mixed) task counts as not checked, so it forces allChecked to false.
-                    if (subtask.IsChecked == true)
+                    // A null (mixed) task is neither, so it forces both flags to false.
+                    if (subtask.IsChecked != false)
                         allUnchecked = false;
-                    else
+                    if (subtask.IsChecked != true)
                         allChecked = false;
                 }
 

@@ -37,11 +37,11 @@ namespace AltaTro
             var cm = doc.Settings.Categories;
             foreach (Category c in cm)
             {
-                // Matched by display name, so in other Revit languages these names are not found
-                // and the values stay INVALID.
-                if (c.Name == "Floors")
+                // Matched by id, as the display names differ per Revit language; a category the
+                // document lacks stays INVALID.
+                if ((BuiltInCategory)c.Id.Value == BuiltInCategory.OST_Floors)
                     bicFloors = (BuiltInCategory)c.Id.Value;
-                if (c.Name == "Walls")
+                if ((BuiltInCategory)c.Id.Value == BuiltInCategory.OST_Walls)
                     bicWalls = (BuiltInCategory)c.Id.Value;
             }
             // The GUIDs must not change; they identify the shared parameters already bound in

@@ -126,17 +126,22 @@ namespace AltaTro
 
         public static void Increment()
         {
-            Instance?.Dispatcher.Invoke(() => Instance.IncrementProgress());
+            // Read once, as closing the window nulls the field before the queued call runs.
+            var win = Instance;
+            win?.Dispatcher.Invoke(() => win.IncrementProgress());
         }
         public static void Complete()
         {
-            Instance?.Dispatcher.Invoke(() => Instance.CompleteProgress());
+            var win = Instance;
+            win?.Dispatcher.Invoke(() => win.CompleteProgress());
         }
 
         public static void Setup(ICollection<NkTask> tasks, Point centerPos)
         {
             // The window gets its own STA thread and message loop so it keeps updating while the
-            // calling thread is busy.
+            // calling thread is busy. Setup returns once the window exists, so calls that follow
+            // reach it.
+            var ready = new ManualResetEventSlim();
             Thread thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(
@@ -147,6 +152,7 @@ namespace AltaTro
                     System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
                     Instance = null;
                 };
+                ready.Set();
                 Instance.Show();
                 System.Windows.Threading.Dispatcher.Run();
             });
@@ -154,6 +160,7 @@ namespace AltaTro
             // A background thread does not keep the process alive if the window is still open.
             thread.IsBackground = true;
             thread.Start();
+            ready.Wait();
         }
 
         private void DismissButton_Click(object sender, RoutedEventArgs e)

@@ -68,6 +68,9 @@ namespace AltaTro.Tests
             var info = doc.ProjectInformation;
             Assert.Equal("B2", info.get_Parameter(ParameterLookup.NK_BuildingID.Id).AsString());
             Assert.Equal("Storgata ", info.get_Parameter(BuiltInParameter.PROJECT_ADDRESS).AsString());
+            info.get_Parameter(BuiltInParameter.PROJECT_ADDRESS).Set("Storgata 8A");
+            var address = new ExportWinVM(new ExportWinModel(doc)).Postadresse;
+            Assert.Equal(("Storgata", "8", "A"), (address.Part1, address.Part2, address.Part3));
             Assert.Equal(12.5, CompUnits.ConvertFromInternalToMeters(info.get_Parameter(ParameterLookup.NK_QtoBuildingHeight.Id).AsDouble()), 6);
             var lvl = doc.GetElement(level.Id);
             Assert.Equal("H02", lvl.get_Parameter(ParameterLookup.IfcLongName.Id).AsString());

@@ -103,7 +103,7 @@ namespace TorbeLor.Core
         public void LogException(Exception ex)
         {
             // Stack-trace newlines become tabs so each entry stays on one line.
-            string m = $"Message:{ex.Message}, Source:{ex.Source}, StackTrace:{ex.StackTrace.Replace("\n", "\t")}";
+            string m = $"Message:{ex.Message}, Source:{ex.Source}, StackTrace:{ex.StackTrace.Replace("\r\n", "\t").Replace("\n", "\t")}";
             CreateLog($"Exc: {ex.GetType()}", LogLevel.ERRO, m);
         }
 
