@@ -15,22 +15,22 @@ namespace AltaTro
         public double Bruttoareal { get => grossPlannedArea; set => SetNotify(ref grossPlannedArea, value); }
         public double Bruksareal { get => netPlannedArea; set => SetNotify(ref netPlannedArea, value); }
 
-        string etajseNum = "";
-        public string EtajseNum
+        string etasjeNum = "";
+        public string EtasjeNum
         {
-            get => etajseNum;
+            get => etasjeNum;
             set
             {
-                SetNotify(ref etajseNum, value);
-                // Raised manually, because IsEtajseNumBad is derived from EtajseNum and has no
+                SetNotify(ref etasjeNum, value);
+                // Raised manually, because IsEtasjeNumBad is derived from EtasjeNum and has no
                 // setter of its own.
-                NotifyPropertyChanged("IsEtajseNumBad");
+                NotifyPropertyChanged("IsEtasjeNumBad");
             }
         }
         /// <summary>
         /// The pattern is anchored, so the whole code must match; "XH01Y" is bad.
         /// </summary>
-        public bool IsEtajseNumBad => !Regex.IsMatch(etajseNum, @"^(H|K|L|U)\d{2}$"); // H,K,L,U followed by two digits
+        public bool IsEtasjeNumBad => !Regex.IsMatch(etasjeNum, @"^(H|K|L|U)\d{2}$"); // H,K,L,U followed by two digits
 
         public LevelData(string name, double pe)
         {

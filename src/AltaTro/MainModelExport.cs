@@ -86,7 +86,7 @@ namespace AltaTro
 
                     // Default to H## if IfcLongName is not set
                     var defaultName = $"H{i++.ToString().PadLeft(2, '0')}";
-                    d.EtajseNum = lvl.get_Parameter(ParameterLookup.IfcLongName.Id)?.AsString() ?? defaultName;
+                    d.EtasjeNum = lvl.get_Parameter(ParameterLookup.IfcLongName.Id)?.AsString() ?? defaultName;
                 }
             }
 
@@ -151,7 +151,7 @@ namespace AltaTro
                     var lvl = Doc.GetElement(l.Id);
                     lvl.get_Parameter(ParameterLookup.NK_GrossPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(l.Bruttoareal));
                     lvl.get_Parameter(ParameterLookup.NK_NetPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(l.Bruksareal));
-                    lvl.get_Parameter(ParameterLookup.IfcLongName.Id)?.Set(l.EtajseNum);
+                    lvl.get_Parameter(ParameterLookup.IfcLongName.Id)?.Set(l.EtasjeNum);
                 }
 
                 Doc.Export(exportDir, $"{exportName}_temp", options);
@@ -305,7 +305,7 @@ namespace AltaTro
         /// <summary>
         /// Export stays blocked while any storey code fails the pattern.
         /// </summary>
-        public bool AreLvlNamesBad { get => Levels.Any(i => i.IsEtajseNumBad); }
+        public bool AreLvlNamesBad { get => Levels.Any(i => i.IsEtasjeNumBad); }
 
         private string occupancyType = "";
         public string Bygningstype { get => occupancyType; set => SetNotify(ref occupancyType, value); }
@@ -395,7 +395,7 @@ namespace AltaTro
 
         private void LvlData_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "IsEtajseNumBad")
+            if (e.PropertyName == "IsEtasjeNumBad")
                 NotifyPropertyChanged("AreLvlNamesBad");
             if (e.PropertyName == "Bruttoareal")
             {

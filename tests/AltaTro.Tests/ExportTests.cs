@@ -37,7 +37,7 @@ namespace AltaTro.Tests
             Assert.Equal("B1", vm.Bygningsnummer);
             Assert.Equal(3.048, vm.Monehoyde, 6);
             var level = Assert.Single(vm.Levels);
-            Assert.Equal(("U01", 100.0), (level.EtajseNum, System.Math.Round(level.Bruttoareal, 6)));
+            Assert.Equal(("U01", 100.0), (level.EtasjeNum, System.Math.Round(level.Bruttoareal, 6)));
             Assert.Equal(100, vm.BebygdAreal, 6);
             Assert.Equal(vm.BygningstypeData.First(), vm.SelectedBygData);
 
@@ -48,9 +48,9 @@ namespace AltaTro.Tests
             vm.Matrikkelnummer.Part1 = "301";
             Assert.False(vm.ExportCommand.CanExecute(null));
             vm.Matrikkelnummer.Part1 = "0301";
-            level.EtajseNum = "X1";
+            level.EtasjeNum = "X1";
             Assert.False(vm.ExportCommand.CanExecute(null));
-            level.EtajseNum = "H02";
+            level.EtasjeNum = "H02";
             vm.Postadresse.Part1 = vm.Postadresse.Part2 = vm.Postadresse.Part3 = "";
             Assert.False(vm.ExportCommand.CanExecute(null));
             vm.Postadresse.Part1 = "Storgata";

@@ -62,18 +62,18 @@ namespace AltaTro.Tests
             var l = new LevelData("Level 1", 0);
             var changed = new List<string>();
             l.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
-            Assert.True(l.IsEtajseNumBad);
+            Assert.True(l.IsEtasjeNumBad);
             foreach (var good in new[] { "H01", "K02", "L10", "U99" })
             {
-                l.EtajseNum = good;
-                Assert.False(l.IsEtajseNumBad);
+                l.EtasjeNum = good;
+                Assert.False(l.IsEtasjeNumBad);
             }
             foreach (var bad in new[] { "h01", "H1", "X01" })
             {
-                l.EtajseNum = bad;
-                Assert.True(l.IsEtajseNumBad);
+                l.EtasjeNum = bad;
+                Assert.True(l.IsEtasjeNumBad);
             }
-            Assert.Contains("IsEtajseNumBad", changed);
+            Assert.Contains("IsEtasjeNumBad", changed);
         }
 
         [Fact]
