@@ -45,12 +45,10 @@ namespace AltaTro
                 case ParamType.Angle: typeId = SpecTypeId.Angle; break;
             }
 
-            var edco = new ExternalDefinitionCreationOptions(name, typeId)
+            return new ExternalDefinitionCreationOptions(name, typeId)
             {
                 GUID = id,
             };
-
-            return edco;
         }
     }
 }

@@ -474,7 +474,7 @@ namespace AltaTro
 			var col = new FilteredElementCollector(Doc)
 				.OfClass(typeof(ToposolidType));
 			var topoType = col.Cast<ToposolidType>()
-				.FirstOrDefault(t => t.Name == "Nk_Topo") as ToposolidType;
+				.FirstOrDefault(t => t.Name == "Nk_Topo");
 
 			if (topoType == null)
 			{
@@ -2222,7 +2222,7 @@ namespace AltaTro
 
 		private void ClearPhaseFilter(UIApplication app)
 		{
-			var view = app.ActiveUIDocument.ActiveView as View;
+			var view = app.ActiveUIDocument.ActiveView;
 
 			using (var t = new Transaction(Doc, "Caltetra: update view display"))
 			{
@@ -2301,9 +2301,6 @@ namespace AltaTro
                 return;
             }
 
-			//Change the asset (starting with a duplicate)
-            var ass = matElem.GetRenderingAsset();
-
 			//Make an appearance edit to change the data
             using (var editor = new AppearanceAssetEditScope(Doc))
             {
@@ -2353,9 +2350,7 @@ namespace AltaTro
             var topLayer = compStruct.First();
             var matId = topLayer.MaterialId;
 
-            var matElem = Doc.GetElement(matId) as Material;
-
-            return matElem;
+            return Doc.GetElement(matId) as Material;
         }
 		#endregion
 

@@ -35,7 +35,7 @@ namespace AltaTro
             {
                 // Part1 is stored as text, keeping its leading zero, and Parts 2 to 5 as numbers; a
                 // part that does not parse is set to null.
-                if (int.TryParse(parts[0], out int res0)) vm.Matrikkelnummer.Part1 = parts[0];
+                if (int.TryParse(parts[0], out _)) vm.Matrikkelnummer.Part1 = parts[0];
                 else vm.Matrikkelnummer.Part1 = null;
                 if (int.TryParse(parts[1], out int res1)) vm.Matrikkelnummer.Part2 = res1;
                 else vm.Matrikkelnummer.Part2 = null;
@@ -103,7 +103,7 @@ namespace AltaTro
         private void GetBuildingData(List<Tuple<string, string>> data)
         {
             // Each line is "a;b"; lines without exactly one ';' are dropped.
-            foreach (var line in AdditonalData.bygningstype.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var line in AdditonalData.bygningstype.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var dataparts = line.Split(';');
                 if (dataparts.Length == 2)
@@ -200,9 +200,9 @@ namespace AltaTro
                     {
                         // Keeps the entity id of the previous line and its last parenthesised
                         // value, and rewrites it as an IFCQUANTITYLENGTH named Height.
-                        string newHeight = last.Split('=').First().ToString();
+                        string entityId = last.Split('=').First();
                         string height = last.Split('(').Last().Split(')').First();
-                        string tosave = $"{newHeight}=IFCQUANTITYLENGTH('Height',$,$,{height});";
+                        string tosave = $"{entityId}=IFCQUANTITYLENGTH('Height',$,$,{height});";
                         writer.WriteLine(tosave);
 
                         var parts = line.Split(',');
@@ -291,7 +291,7 @@ namespace AltaTro
         /// Static, so the chosen path carries over between window openings; the placeholder text
         /// marks that nothing has been chosen yet.
         /// </summary>
-        private static string exportPath = "velg en eksportfilbane...";
+        private static string exportPath = dummyVal;
         private const string dummyVal = "velg en eksportfilbane...";
         public string ExportPath { get => exportPath; set => SetNotify(ref exportPath, value); }
         public bool IsPathValid => (exportPath != dummyVal ) && !string.IsNullOrEmpty(exportPath);
