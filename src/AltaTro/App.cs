@@ -114,12 +114,12 @@ namespace AltaTro
             string panelName = "CALTETRA";
             RibbonPanel panel = uiApp.CreateRibbonPanel(tabName, panelName);
 
-            Assembly m_thisAssembly = Assembly.GetExecutingAssembly();
-            string assemblyLocation = m_thisAssembly.Location;
+            Assembly thisAssembly = Assembly.GetExecutingAssembly();
+            string assemblyLocation = thisAssembly.Location;
             // Single() throws unless exactly one AssemblyFileVersionAttribute is present.
             // CheckForUpdates needs AssemblyVer to contain at least one dot.
             AssemblyVer = ((AssemblyFileVersionAttribute)
-            m_thisAssembly.GetCustomAttributes(typeof(AssemblyFileVersionAttribute), true).Single()).Version;
+            thisAssembly.GetCustomAttributes(typeof(AssemblyFileVersionAttribute), true).Single()).Version;
 
             int verNumber = RvtVer < 2023 ? 2023 : RvtVer;
             string uriRoot = $"pack://application:,,,/AltaTro{verNumber};component/Resources/";

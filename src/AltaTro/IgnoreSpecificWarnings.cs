@@ -14,11 +14,11 @@ namespace AltaTro
 
             foreach (var msg in messages)
             {
-                var fidw = msg.GetFailureDefinitionId();
-                if (fidw == BuiltInFailures.InaccurateFailures.InaccurateLine ||
-                    fidw == BuiltInFailures.InaccurateFailures.InaccurateSketchLine ||
-                    fidw == BuiltInFailures.SiteFailures.ToposolidSlopeExceedsThreshold ||
-                    fidw == BuiltInFailures.InaccurateFailures.InaccurateCurveBasedFamily) 
+                var failureId = msg.GetFailureDefinitionId();
+                if (failureId == BuiltInFailures.InaccurateFailures.InaccurateLine ||
+                    failureId == BuiltInFailures.InaccurateFailures.InaccurateSketchLine ||
+                    failureId == BuiltInFailures.SiteFailures.ToposolidSlopeExceedsThreshold ||
+                    failureId == BuiltInFailures.InaccurateFailures.InaccurateCurveBasedFamily) 
                 {
                     fa.DeleteWarning(msg);
                 }

@@ -1274,8 +1274,8 @@ namespace AltaTro
 			var ids = selectedUiDoc.Selection.GetElementIds();
 
 			//Do Direct Shapes exist in our current
-			var dsLibCategory = new ElementClassFilter(typeof(DirectShape));
-			var selectedDirectShapes = ids.Where(id => dsLibCategory.PassesFilter(Doc, id)).ToList();
+			var directShapeFilter = new ElementClassFilter(typeof(DirectShape));
+			var selectedDirectShapes = ids.Where(id => directShapeFilter.PassesFilter(Doc, id)).ToList();
 
 			//User can choose to select some of these as they wish
 			if (selectedDirectShapes.Count > 0) return selectedDirectShapes;
@@ -2096,13 +2096,13 @@ namespace AltaTro
 
 			var strucType = StructuralType.NonStructural;
 			var level = GetBaseLevel();
-			var wst = GetFamily(Doc, "Nk_PropertyLine");
-			if (wst == null)
+			var propertyLineFamily = GetFamily(Doc, "Nk_PropertyLine");
+			if (propertyLineFamily == null)
 			{
 				//Same as the coordinates family: the import stands without the property lines
 				return;
 			}
-			var ws = Doc.GetElement(wst.GetFamilySymbolIds().First()) as FamilySymbol;
+			var propertyLineSymbol = Doc.GetElement(propertyLineFamily.GetFamilySymbolIds().First()) as FamilySymbol;
 
 			//Plug in property lines with their respective type and heights
 			using(var t = new Transaction(Doc, "place boundaries"))
@@ -2112,19 +2112,19 @@ namespace AltaTro
 				t.SetFailureHandlingOptions(options);
 
 				t.Start();
-				if (!ws.IsActive)
+				if (!propertyLineSymbol.IsActive)
 				{
-					ws.Activate(); // wallType is active wall type
+					propertyLineSymbol.Activate();
 				}
 
 				foreach (var (Crv,HeightStart, HeightEnd) in catalog)
 				{
 
-					var wall = Doc.Create.NewFamilyInstance(Crv, ws, level, strucType);
-					wall.CreatedPhaseId = existingPhaseId;
-                    wall.LookupParameter("HeightA")?.Set(HeightStart + heightOffset);
-                    wall.LookupParameter("HeightB")?.Set(HeightEnd + heightOffset);
-					wall.LookupParameter("BaseOffset")?.Set(Math.Min(HeightStart, HeightEnd));
+					var propertyLine = Doc.Create.NewFamilyInstance(Crv, propertyLineSymbol, level, strucType);
+					propertyLine.CreatedPhaseId = existingPhaseId;
+                    propertyLine.LookupParameter("HeightA")?.Set(HeightStart + heightOffset);
+                    propertyLine.LookupParameter("HeightB")?.Set(HeightEnd + heightOffset);
+					propertyLine.LookupParameter("BaseOffset")?.Set(Math.Min(HeightStart, HeightEnd));
 				}
 				t.Commit();
 			}
@@ -2158,7 +2158,7 @@ namespace AltaTro
 				t.Start();
 				if (!fs.IsActive)
 				{
-					fs.Activate(); // wallType is active wall type
+					fs.Activate();
 				}
 
 				var view = GetBaseView();
@@ -2190,7 +2190,7 @@ namespace AltaTro
 			}
 
 			//Find the base level id (the ground floor level id) so we can describe the view from the right height
-			var leveId = new FilteredElementCollector(Doc).OfClass(typeof(Level))
+			var levelId = new FilteredElementCollector(Doc).OfClass(typeof(Level))
 				.Cast<Level>().OrderBy(x => Math.Abs(x.Elevation)).First().Id;
 
 			//Find the view family type to specify what type of floor plan we want
@@ -2198,7 +2198,7 @@ namespace AltaTro
 				.First(vt => vt.ViewFamily == ViewFamily.FloorPlan).Id;
 
 			//Generate a site plan
-			siteView = ViewPlan.Create(Doc, viewFamId, leveId);
+			siteView = ViewPlan.Create(Doc, viewFamId, levelId);
 
 			//Give it the standardized name for future searches
 			siteView.Name = "Site Plan";

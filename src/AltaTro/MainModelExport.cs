@@ -234,9 +234,9 @@ namespace AltaTro
             var app = doc.Application;
 
             // make file
-            var temp = app.SharedParametersFilename;
-            var tPath = System.IO.Path.GetTempFileName();
-            app.SharedParametersFilename = tPath;
+            var userPath = app.SharedParametersFilename;
+            var tempPath = System.IO.Path.GetTempFileName();
+            app.SharedParametersFilename = tempPath;
             DefinitionFile myDefFile = null;
             try
             {
@@ -276,8 +276,8 @@ namespace AltaTro
                 // Restores the user's shared parameter file path and removes the temp file, also
                 // after an exception above.
                 myDefFile?.Dispose();
-                app.SharedParametersFilename = temp;
-                File.Delete(tPath);
+                app.SharedParametersFilename = userPath;
+                File.Delete(tempPath);
             }
         }
     }

@@ -33,10 +33,10 @@ namespace TorbeLor.Core
                 return;
             }
 
-            bool key = e.Key == Key.Enter;
-            if (key || e.Key == Key.Escape)
+            bool isEnter = e.Key == Key.Enter;
+            if (isEnter || e.Key == Key.Escape)
             {
-                (s as Window).DialogResult = key;
+                (s as Window).DialogResult = isEnter;
                 (s as Window).Close();
             }
         }
